@@ -167,6 +167,33 @@ public static partial class ScopeReducer
       return false; // ran the per-sample path
    }
 
+   /// <summary>On the per-sample path, fills the gap columns up to the hold horizon with the last
+   /// value before them (<see cref="HeldBefore{T}"/> for the first).</summary>
+   private static void Hold<T>(RingBuffer<T> ring, ReadOnlySpan<Sample<T>> samples,
+      long winFromUs, long winToUs, int columns,
+      Span<float> outMin, Span<float> outMax, Span<bool> gap, long holdUntilUs)
+      where T : INumber<T>, IFloatingPoint<T>, ISignedNumber<T>, IFloatingPointIeee754<T>
+   {
+      long span = winToUs - winFromUs;
+      if (span <= 0 || columns <= 0) return;
+      int end = HoldEnd(winFromUs, span, columns, holdUntilUs);
+      float held = HeldBefore(ring, winFromUs);
+      int next = 0;
+      for (int c = 0; c < end; c++)
+      {
+         if (!gap[c])
+         {
+            while (next < samples.Length && ColumnOf(samples[next].TimestampUs, winFromUs, span, columns) <= c)
+               held = ToHeld(samples[next++].Value);
+         }
+         else if (!float.IsNaN(held))
+         {
+            outMin[c] = outMax[c] = held;
+            gap[c] = false;
+         }
+      }
+   }
+
    private static int ColumnOf(long ts, long winFromUs, long span, int columns)
    {
       long idx = (ts - winFromUs) * columns / span;
@@ -229,6 +256,19 @@ public sealed partial class TriggerEngine<T>
    private long _triggerCount;
 
    public TriggerState State { get; private set; }
+
+   /// <summary>Level and edge from <paramref name="config"/>; the post-trigger samples are the
+   /// window's share after the pre-trigger fraction.</summary>
+   public TriggerEngine(TriggerConfig<T> config, long windowSamples)
+   {
+      _level = config.Level;
+      _edge = config.Edge;
+      _postTriggerSamples = (long)(windowSamples * (1 - config.PreTriggerFraction));
+   }
+
+   private bool IsCrossing(T prev, T value) => _edge == TriggerEdge.Rising
+      ? prev < _level && value >= _level
+      : prev > _level && value <= _level;
 
    /// <summary>
    /// Feed one sample of the trigger channel, in stream order.
