@@ -4,6 +4,7 @@ using EvraNix.SignalProcessing.Blazor.Example.Components;
 using MudBlazor.Services;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets();   // the libraries' assets from the build, in any environment
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddMudServices();
 var path = builder.Configuration["recording"] ?? Path.Combine(AppContext.BaseDirectory, "sample-recording.csv");
