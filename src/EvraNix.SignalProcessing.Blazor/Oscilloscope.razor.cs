@@ -404,7 +404,7 @@ public partial class Oscilloscope<T> : ComponentBase, IAsyncDisposable, IHandleE
       // Sub filter + light deflate: several times faster than the default, a little larger.
       using var pixels = surface.PeekPixels();
       using var png = pixels.Encode(new SKPngEncoderOptions(SKPngEncoderFilterFlags.Sub, 3));
-      return "data:image/png;base64," + Convert.ToBase64String(png.AsSpan());
+      return "data:image/png;base64," + Convert.ToBase64String(png!.AsSpan());
    }
 
    public async ValueTask DisposeAsync()
