@@ -71,7 +71,7 @@ public sealed class PidController<T> where T : IFloatingPointIeee754<T>
       }
 
       var unclamped = Kp * error + _integral + Kd * _derivative;
-      var clamped = T.Clamp(unclamped, OutputMin, OutputMax);
+      var clamped = T.Min(T.Max(unclamped, OutputMin), OutputMax);
       saturated = clamped != unclamped;
       if (advance)
          _integral += (Ki * error + AntiWindupGain * (clamped - unclamped)) * dt;

@@ -41,8 +41,8 @@ public sealed class PidReplayAnalysis
    public PidReplayResult Run(ReadOnlySpan<Sample<float>> measurement, float constantTarget, ref PidGains gains) =>
       Run(measurement, default, false, constantTarget, ref gains);
 
-   // Each sample after the first is a tick with dt = the gap to the previous one; InputStats covers the
-   // measurement samples of the ticks run.
+   // Each sample after the first is a tick with dt = the gap to the previous one; InputStats covers every
+   // measurement sample (the input trace is the recorded column itself).
    private PidReplayResult Run(ReadOnlySpan<Sample<float>> measurement, ReadOnlySpan<Sample<float>> setpoints,
       bool recorded, float target, ref PidGains gains)
    {
@@ -54,6 +54,7 @@ public sealed class PidReplayAnalysis
 
       Stats input = new(), error = new(), output = new();
       int ticks = 0, saturated = 0, skipped = 0, sp = -1;
+      foreach (var s in measurement) input.Add(s.Value);
       for (int i = 1; i < measurement.Length; i++)
       {
          var m = measurement[i];
@@ -69,7 +70,7 @@ public sealed class PidReplayAnalysis
          if (sat) saturated++;
          _output[ticks] = new(m.TimestampUs, u);
          _error[ticks++] = new(m.TimestampUs, e);
-         input.Add(m.Value); error.Add(e); output.Add(u);
+         error.Add(e); output.Add(u);
       }
       return new(ticks, ticks == 0 ? 0f : (float)saturated / ticks, input.Result, error.Result, output.Result,
          skipped, _output.AsMemory(0, ticks), _error.AsMemory(0, ticks));

@@ -299,6 +299,24 @@ public partial class Oscilloscope<T> : ComponentBase, IAsyncDisposable, IHandleE
       return ScopeAxis.FormatReadout(v, ch.Source.Metadata.Unit ?? "");
    }
 
+   // First column and column count that a buffer's samples reach in the window: from its first sample (the
+   // window start when one precedes it) to its last sample or the hold horizon, whichever is later.
+   private static (int First, int Count) Reach(RingBuffer<T> buffer, ScopeWindow win, long? hold, int w)
+   {
+      Sample<T> s = default;
+      long from = win.FromUs;
+      if (!buffer.TryGetLastAtOrBefore(win.FromUs - 1, ref s))
+      {
+         if (buffer.RangeByTime(win.FromUs, win.ToUs, new Span<Sample<T>>(ref s)).Count == 0) return (0, 0);
+         from = s.TimestampUs;
+      }
+      buffer.TryGetLastAtOrBefore(long.MaxValue, ref s);
+      long to = Math.Min(win.ToUs, Math.Max(s.TimestampUs, hold ?? s.TimestampUs));
+      if (to < from) return (0, 0);
+      int first = (int)Math.Min(w - 1, (from - win.FromUs) * w / win.SpanUs);
+      return (first, (int)Math.Min(w - 1, (to - win.FromUs) * w / win.SpanUs) - first + 1);
+   }
+
    private static string Css(SKColor c) => $"#{c.Red:X2}{c.Green:X2}{c.Blue:X2}";
 
    // Draws grid, traces, gridline labels, time axis and cursor; returns the PNG as a data URI.
@@ -334,8 +352,12 @@ public partial class Oscilloscope<T> : ComponentBase, IAsyncDisposable, IHandleE
          var ch = channels[i];
          scales[i] = (double.CreateTruncating(ch.VoltsPerDiv), double.CreateTruncating(ch.YOffset));
          if (!ch.Visible) continue;
-         ScopeReducer.Reduce(ch.Buffer, win.FromUs, win.ToUs, ch.Source.Metadata.Cadence?.PeriodUs ?? 0, w,
-            _scratch, _min, _max, _gap, hold);
+         // Only the columns that the channel's samples reach: the pyramid spreads its samples over every column.
+         _gap.AsSpan().Fill(true);
+         if (Reach(ch.Buffer, win, hold, w) is var (c0, n) && n > 0)
+            ScopeReducer.Reduce(ch.Buffer, win.FromUs + c0 * win.SpanUs / w, win.FromUs + ((c0 + n) * win.SpanUs + w - 1) / w,
+               ch.Source.Metadata.Cadence?.PeriodUs ?? 0, n, _scratch, _min.AsSpan(c0, n), _max.AsSpan(c0, n),
+               _gap.AsSpan(c0, n), hold);
          float lo = float.PositiveInfinity, hi = float.NegativeInfinity;
          for (int x = 0; x < w; x++)
             if (!_gap[x]) (lo, hi) = (MathF.Min(lo, _min[x]), MathF.Max(hi, _max[x]));

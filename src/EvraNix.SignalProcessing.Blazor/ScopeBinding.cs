@@ -263,7 +263,7 @@ public sealed partial class TriggerEngine<T>
    {
       _level = config.Level;
       _edge = config.Edge;
-      _postTriggerSamples = (long)(windowSamples * (1 - config.PreTriggerFraction));
+      _postTriggerSamples = (long)Math.Round(windowSamples * (1 - config.PreTriggerFraction));
    }
 
    private bool IsCrossing(T prev, T value) => _edge == TriggerEdge.Rising

@@ -46,6 +46,10 @@ public class DrawingTests
       Assert.NotEqual(-0.5, before, 6);                               // integral is non-zero
       pid.Ki = 10;
       Assert.Equal(before, pid.Update(-0.5, 0, 0, out _), 12);
+
+      var inverted = PidController<double>.Create(1, 1, 0, 30, 10, 10);   // below by OutputMin, then above by OutputMax
+      Assert.Equal(10, inverted.Update(0, 0, 0.01, out bool invertedSat));
+      Assert.True(invertedSat);
    }
 
    [Fact]
@@ -175,7 +179,7 @@ public class DrawingTests
          Assert.InRange(sat, 1, r.Ticks - 1);
          Assert.Equal((float)sat / r.Ticks, r.SaturatedFraction);
          Assert.Equal(r.Output.ToArray().Count(s => s.Value is -5f or 5f), sat);
-         AssertStats(m[first..].Select(s => s.Value), r.InputStats);
+         AssertStats(m.Select(s => s.Value), r.InputStats);            // every sample, skipped ones too
          AssertStats(errs, r.ErrorStats);
          AssertStats(outs, r.OutputStats);
       }

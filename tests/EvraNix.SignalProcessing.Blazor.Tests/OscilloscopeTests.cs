@@ -1,6 +1,7 @@
 using Bunit;
 using EvraNix.Signals;
 using Microsoft.AspNetCore.Components.Web;
+using SkiaSharp;
 
 namespace EvraNix.SignalProcessing.Blazor.Tests;
 
@@ -54,5 +55,24 @@ public class OscilloscopeTests : BunitTest
       Assert.Equal(2, views.Count);
       Assert.Single(cursors);
       Assert.StartsWith("data:image/png;base64,", cut.Find("img").GetAttribute("src"));
+   }
+
+   [Fact]
+   public async Task Draws_a_long_trace_only_over_the_columns_its_samples_reach()
+   {
+      using var bus = new InProcessBus<float>(
+         new SignalMetadata("v", new Uri("inproc://v"), "V", Frequency<float>.FromHertz(1000f)));
+      var channel = new ScopeChannel<float> { Source = bus.Source, Buffer = new RingBuffer<float>(4096, pyramid: true), Color = SKColors.Red };
+      for (int i = 0; i < 3000; i++)   // 0 … 3 s at 1 ms: past the per-sample limit, so the pyramid reduces it
+         channel.Buffer.Append(new Sample<float>(i * 1000L, MathF.Sin(i / 50f)));
+      var cut = Render<Oscilloscope<float>>(p => p.Add(s => s.Channels, new[] { channel }));
+      await cut.InvokeAsync(() => cut.Instance.SetView(new ScopeWindow(0, 6_000_000)));
+
+      var src = cut.Find("img").GetAttribute("src")!;
+      using var image = SKBitmap.Decode(Convert.FromBase64String(src[src.IndexOf(',')..][1..]));
+      bool RedIn(int x0, int x1) => Enumerable.Range(x0, x1 - x0).Any(x => Enumerable.Range(0, image.Height)
+         .Any(y => image.GetPixel(x, y) is var c && c.Red > 200 && c.Green < 80 && c.Blue < 80));
+      Assert.True(RedIn(0, 390));                 // 800 px over 6 s: the samples end at x = 400
+      Assert.False(RedIn(410, image.Width));
    }
 }

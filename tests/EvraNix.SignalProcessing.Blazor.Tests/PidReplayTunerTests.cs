@@ -43,7 +43,7 @@ public class PidReplayTunerTests : BunitTest
 
       var summary = Summary(cut);
       Assert.Equal(("200", "2.0 s", "199"), (summary["samples"], summary["span"], summary["ticks"]));
-      Assert.Equal(Stats(Recording.Skip(1).Select(s => s.Value), "A"), summary["Input"]);
+      Assert.Equal(Stats(Recording.Select(s => s.Value), "A"), summary["Input"]);
       Assert.Equal(Stats(Recording.Skip(1).Select(s => 185f - s.Value), "A"), summary["Error"]);
       Assert.Equal(Stats(outputs, "").TrimEnd(), summary["Output"]);
       Assert.Equal($"{outputs.Count(o => o is 50f or -50f) * 100f / outputs.Length:0.0} % of ticks", summary["saturated"]);

@@ -31,7 +31,7 @@ public class ScopeRulesTests
    public void TriggerFiresOnTheConfiguredEdgeThenFreezesAfterThePostTriggerSamples(
       TriggerEdge edge, float[] values, long crossingIndex)
    {
-      var engine = new TriggerEngine<float>(new TriggerConfig<float>(0, 5f, edge, PreTriggerFraction: 0.75), 12);
+      var engine = new TriggerEngine<float>(new TriggerConfig<float>(0, 5f, edge, PreTriggerFraction: 0.9), 30);
       Assert.Equal(TriggerState.Idle, engine.OnSample(values[0], 0));
       engine.Arm();
 
@@ -44,7 +44,7 @@ public class ScopeRulesTests
       var states = values.Select((v, i) => engine.OnSample(v, i)).ToArray();
       Assert.Equal(crossingIndex, engine.TriggerCount);
       Assert.Equal(TriggerState.Triggered, states[crossingIndex]);
-      Assert.Equal(TriggerState.Triggered, states[crossingIndex + 2]);   // 12 × (1 − 0.75) = 3 post-trigger samples
+      Assert.Equal(TriggerState.Triggered, states[crossingIndex + 2]);   // 30 × (1 − 0.9) rounds to 3 post-trigger samples
       Assert.Equal(TriggerState.Frozen, states[crossingIndex + 3]);
       Assert.Equal(TriggerState.Frozen, engine.OnSample(0f, 50));
    }
