@@ -300,9 +300,12 @@ public partial class Oscilloscope<T> : ComponentBase, IAsyncDisposable, IHandleE
    }
 
    // First column and column count that a buffer's samples reach in the window: from its first sample (the
-   // window start when one precedes it) to its last sample or the hold horizon, whichever is later.
-   private static (int First, int Count) Reach(RingBuffer<T> buffer, ScopeWindow win, long? hold, int w)
+   // window start when one precedes it) to its last sample or the hold horizon, whichever is later. Where the
+   // pyramid path will reduce it, which applies no hold, the reach ends at the last sample.
+   private static (int First, int Count) Reach(RingBuffer<T> buffer, double periodUs, ScopeWindow win, long? hold, int w)
    {
+      var (i0, i1) = buffer.RangeIndicesByTime(win.FromUs, win.ToUs);
+      if (buffer.Pyramid is not null && periodUs > 0 && i1 - i0 > ScopeReducer.BruteForceMaxVisibleSamples) hold = null;
       Sample<T> s = default;
       long from = win.FromUs;
       if (!buffer.TryGetLastAtOrBefore(win.FromUs - 1, ref s))
@@ -354,9 +357,10 @@ public partial class Oscilloscope<T> : ComponentBase, IAsyncDisposable, IHandleE
          if (!ch.Visible) continue;
          // Only the columns that the channel's samples reach: the pyramid spreads its samples over every column.
          _gap.AsSpan().Fill(true);
-         if (Reach(ch.Buffer, win, hold, w) is var (c0, n) && n > 0)
+         double period = ch.Source.Metadata.Cadence?.PeriodUs ?? 0;
+         if (Reach(ch.Buffer, period, win, hold, w) is var (c0, n) && n > 0)
             ScopeReducer.Reduce(ch.Buffer, win.FromUs + c0 * win.SpanUs / w, win.FromUs + ((c0 + n) * win.SpanUs + w - 1) / w,
-               ch.Source.Metadata.Cadence?.PeriodUs ?? 0, n, _scratch, _min.AsSpan(c0, n), _max.AsSpan(c0, n),
+               period, n, _scratch, _min.AsSpan(c0, n), _max.AsSpan(c0, n),
                _gap.AsSpan(c0, n), hold);
          float lo = float.PositiveInfinity, hi = float.NegativeInfinity;
          for (int x = 0; x < w; x++)

@@ -65,7 +65,9 @@ public class OscilloscopeTests : BunitTest
       var channel = new ScopeChannel<float> { Source = bus.Source, Buffer = new RingBuffer<float>(4096, pyramid: true), Color = SKColors.Red };
       for (int i = 0; i < 3000; i++)   // 0 … 3 s at 1 ms: past the per-sample limit, so the pyramid reduces it
          channel.Buffer.Append(new Sample<float>(i * 1000L, MathF.Sin(i / 50f)));
-      var cut = Render<Oscilloscope<float>>(p => p.Add(s => s.Channels, new[] { channel }));
+      var late = new ScopeChannel<float> { Source = bus.Source, Buffer = new RingBuffer<float>(16), Color = SKColors.Blue };
+      late.Buffer.Append(new Sample<float>(5_900_000, 0f));   // sets the hold horizon, which the pyramid does not apply
+      var cut = Render<Oscilloscope<float>>(p => p.Add(s => s.Channels, new[] { channel, late }));
       await cut.InvokeAsync(() => cut.Instance.SetView(new ScopeWindow(0, 6_000_000)));
 
       var src = cut.Find("img").GetAttribute("src")!;
