@@ -36,7 +36,10 @@ public static class PidReplayRings
     public static bool TryNearestValue(RingBuffer<float> ring, long atUs, long halfWidthUs, Sample<float>[] scratch,
         out float value)
     {
-        var (_, count) = ring.RangeByTime(atUs - halfWidthUs, atUs + halfWidthUs, scratch);
+        // The read starts at the newest sample at or before atUs, so the scratch holds the nearest ones.
+        var before = new Sample<float>();
+        var fromUs = ring.TryGetLastAtOrBefore(atUs, ref before) ? Math.Max(atUs - halfWidthUs, before.TimestampUs) : atUs - halfWidthUs;
+        var (_, count) = ring.RangeByTime(fromUs, atUs + halfWidthUs, scratch);
         value = float.NaN;
         long best = long.MaxValue;
         for (var i = 0; i < count; i++)

@@ -121,5 +121,13 @@ public class PidReplayTunerTests : BunitTest
       Assert.Equal(string.Create(CultureInfo.InvariantCulture, $"{nearest.Value:0.0} A"), cells["Input"]);
       Assert.Equal(string.Create(CultureInfo.InvariantCulture, $"{185f - nearest.Value:0.0} A"), cells["Error"]);
       Assert.Equal("185.0 A", cells["Target"]);
+
+      // After a long pause the search window holds more samples than the readout reads at once.
+      var paused = Enumerable.Range(0, 1200).Select(k => new Sample<float>(k / 600 * 60_000_000L + k % 600 * 1000L, k)).ToArray();
+      cut = RenderTuner(paused);
+      cut.Find("#pid-replay-pane-input .evx-scope-plot").PointerDown(new PointerEventArgs { OffsetX = 799, Button = 0, Buttons = 1 });
+      var readout = cut.FindAll("#pid-replay-cursor > span").ToDictionary(s => s.Children[0].TextContent, s => s.Children[1].TextContent);
+      var us = double.Parse(readout["t"].Split(' ')[0], CultureInfo.InvariantCulture) * 1e6;
+      Assert.Equal(string.Create(CultureInfo.InvariantCulture, $"{paused.MinBy(s => Math.Abs(s.TimestampUs - us)).Value:0.0} A"), readout["Input"]);
    }
 }
