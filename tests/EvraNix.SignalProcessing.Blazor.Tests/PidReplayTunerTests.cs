@@ -105,6 +105,7 @@ public class PidReplayTunerTests : BunitTest
    {
       var cut = RenderTuner(Recording);
       string Showing() => cut.Find(".mud-toolbar .mud-typography-body2").TextContent;
+      Dictionary<string, string> Cursor() => cut.FindAll("#pid-replay-cursor > span").ToDictionary(s => s.Children[0].TextContent, s => s.Children[1].TextContent);
       Assert.Equal("showing 1990 ms", Showing());
 
       cut.Find("#pid-replay-zoom-in").Click();
@@ -114,7 +115,7 @@ public class PidReplayTunerTests : BunitTest
       Assert.Equal("showing 2.49 s", Showing());
 
       cut.Find("#pid-replay-pane-output .evx-scope-plot").PointerDown(new PointerEventArgs { OffsetX = 300, Button = 0, Buttons = 1 });
-      var cells = cut.FindAll("#pid-replay-cursor > span").ToDictionary(s => s.Children[0].TextContent, s => s.Children[1].TextContent);
+      var cells = Cursor();
       Assert.Equal(["t", "Input", "Target", "Error", "Output"], cells.Keys);
       var t = double.Parse(cells["t"].Split(' ')[0], CultureInfo.InvariantCulture);
       var nearest = Recording[(int)Math.Round(t / 0.01)];
@@ -126,7 +127,7 @@ public class PidReplayTunerTests : BunitTest
       var paused = Enumerable.Range(0, 1200).Select(k => new Sample<float>(k / 600 * 60_000_000L + k % 600 * 1000L, k)).ToArray();
       cut = RenderTuner(paused);
       cut.Find("#pid-replay-pane-input .evx-scope-plot").PointerDown(new PointerEventArgs { OffsetX = 799, Button = 0, Buttons = 1 });
-      var readout = cut.FindAll("#pid-replay-cursor > span").ToDictionary(s => s.Children[0].TextContent, s => s.Children[1].TextContent);
+      var readout = Cursor();
       var us = double.Parse(readout["t"].Split(' ')[0], CultureInfo.InvariantCulture) * 1e6;
       Assert.Equal(string.Create(CultureInfo.InvariantCulture, $"{paused.MinBy(s => Math.Abs(s.TimestampUs - us)).Value:0.0} A"), readout["Input"]);
    }
