@@ -36,11 +36,11 @@ public partial class PidTuner : ComponentBase, IAsyncDisposable
     /// can enable actions that require live measurement data.</summary>
     [Parameter] public EventCallback OnMeasurementLoopReady { get; set; }
 
-    // Src 1 — what the PID regulates toward (internally generated manual/step/ramp/square/impulse).
+    // Target — what the PID regulates toward (internally generated manual/step/ramp/square/impulse).
     private sealed class SignalSpec { public SignalKind Kind { get; set; } public double Manual { get; set; } public double Final { get; set; } = 1.0; public double StepAt { get; set; } = 0.5; public double Slope { get; set; } = 1.0; public double FreqHz { get; set; } = 1.0; public double Duty { get; set; } = 0.5; public double PulseWidth { get; set; } = 0.1; }
     private readonly SignalSpec _sp = new SignalSpec { Kind = SignalKind.Step, Final = 10.0, StepAt = 0.5, Manual = 0.0 };
 
-    // Src 2 — what the PID reads (the measurement), in Open-loop mode.
+    // Input — what the PID reads (the measurement), in Open-loop mode.
     private readonly SignalSpec _meas = new(){ Kind = SignalKind.Manual, Manual = 0.0 };
 
     private bool _running, _advancedOpen;                       // _advancedOpen defaults false (collapsed); user expands per tab
@@ -73,14 +73,14 @@ public partial class PidTuner : ComponentBase, IAsyncDisposable
     private readonly List<ScopeChannel<float>> _channels = new();
     // ── External measurement mode (MeasurementSource supplied) ──────────────
     // When a parent app hands over a measurement signal, the bench bypasses its own
-    // src2 source + plant and runs closed-loop on the supplied input. The Target is the
+    // input source + plant and runs closed-loop on the supplied input. The Target is the
     // local constant unless Signal mode is chosen and a SetpointSource is supplied.
     private bool ExternalMeasurement => MeasurementSource is not null;
     private string InputLabel() { try { return MeasurementSource is null ? "—" : Describe(MeasurementSource.Metadata); } catch { return "external signal"; } }
     private string SetpointSignalLabel() { try { return SetpointSource is null ? "—" : Describe(SetpointSource.Metadata); } catch { return "external signal"; } }
     private static string Describe(SignalMetadata m) => m.Name + (string.IsNullOrEmpty(m.Unit) ? "" : $" ({m.Unit})");
 
-    private static SignalMetadata Meta(string ch, string unit) => new(ch, new Uri($"inproc://pid/{ch}"), string.IsNullOrEmpty(unit) ? null : unit, Frequency<float>.FromHertz(200f));
+    private static SignalMetadata Meta(string ch, string unit) => new(ch, new Uri($"inproc://pid/{ch}"), string.IsNullOrEmpty(unit) ? null : unit, Frequency<float>.FromHertz((float)SampleRateHz));
 
     private InProcessBus<float>? _plantYBus;             // closed-loop measurement producer (plant y), else null
 
@@ -127,27 +127,27 @@ public partial class PidTuner : ComponentBase, IAsyncDisposable
         _channels.Clear();
 
         ISignal<float> sp;
-        float fbSum;
+        float initialSetpoint;
         if (ExternalMeasurement)
         {
             if (_targetMode == TargetMode.Signal && SetpointSource is not null)
             {
                 sp = SetpointSource;
                 _spManual = null;
-                fbSum = 0f;
+                initialSetpoint = 0f;
             }
             else
             {
                 var spMeta = Meta("target", "");
                 _spManual = new ManualSource<float>(spMeta, _targetConstant);
                 sp = _spManual;
-                fbSum = _targetConstant;
+                initialSetpoint = _targetConstant;
             }
         }
         else
         {
             sp = BuildSource("target", _sp, out _spManual);
-            fbSum = (float)_sp.Manual;
+            initialSetpoint = (float)_sp.Manual;
         }
 
         var steeringBus = new InProcessBus<float>(Meta("output", ""));
@@ -168,15 +168,14 @@ public partial class PidTuner : ComponentBase, IAsyncDisposable
             fb = _plantYBus.Source; _measManual = null; synthetic = true;
         }
         var pid = BuildPid();
-        _loop = new PidLoop<float>(sp, fb, pid, steeringBus.Sink, fbSum, logger: null);
+        _loop = new PidLoop<float>(sp, fb, pid, steeringBus.Sink, initialSetpoint, logger: null);
         _boundMeasurement = MeasurementSource; _boundSetpoint = SetpointSource;
         _boundTargetMode = _targetMode; _boundTargetConstant = _targetConstant;
         _cts = new CancellationTokenSource();
         if (synthetic)
         {
-            var plantU = steeringBus;           // Output drives this, and lands on this same clock
-            var ct = _cts.Token;
-            _plantTask = Task.Run(() => PumpPlant(plantU, ct), ct);
+            var ct = _cts.Token;                // Output drives the steering bus, and lands on this same clock
+            _plantTask = Task.Run(() => PumpPlant(steeringBus, ct), ct);
         }
 
         AddChannel("Input", SKColors.Cyan, fb, false);
