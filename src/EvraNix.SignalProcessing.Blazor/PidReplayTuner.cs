@@ -71,7 +71,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
     private bool HasRecordedSetpoint => !Setpoint.IsEmpty;
 
     /// <summary>
-    /// Seeds the six controller fields, re-seeding them whenever a different value arrives.
+    /// Seeds the seven controller fields, re-seeding them whenever a different value arrives.
     /// <see cref="GainsChanged"/> is raised after each successful recompute.
     /// </summary>
     [Parameter] public PidGains? Gains { get; set; }
@@ -147,7 +147,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
 
     #endregion
 
-    #region Bindable surface — the six MudNumericField<float> knobs, each committing on its own
+    #region Target and controller fields — each numeric field commits on its own
 
     /// <summary>How the controller's measurement target is chosen.</summary>
     public enum TargetMode
@@ -171,13 +171,13 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
 
     #endregion
 
-    #region Inject — one DI logger
+    #region Logger
 
     [Inject] private ILogger<PidReplayTuner> Logger { get; set; } = null!;
 
     #endregion
 
-    #region Derived panel values — read, never validated
+    #region Field validation and labels
 
     // A NaN gain would blank the panes with no message, so each gains field gets its own error and
     // the recompute stops while any is set.
@@ -198,7 +198,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
 
     #endregion
 
-    #region Lifecycle — seed the gains channels, then (re)compute once a measurement is bound
+    #region Lifecycle — seed the gains fields, then (re)compute once a measurement is bound
 
     protected override void OnInitialized()
     {
@@ -279,7 +279,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
 
     #endregion
 
-    #region Recompute + cleanup — replay once per render, then dispose what it built
+    #region Buses — create one per channel, dispose them all
 
     public void Dispose()
     {
@@ -317,7 +317,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
 
     #endregion
 
-    #region InvokeAsync replay — decode, analyse, refill the five rings, then summary + panes
+    #region Recompute — replay, refill the five rings, then summary + scales
 
     // Every recompute replays the whole recording at the live gains. It runs only when the gains or the
     // target actually changed since the last one. Invalid gains never recompute: the last result stays on
@@ -489,7 +489,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
         _cursorCells.Add((MeasurementLabel, Read(_inputRing, halfUs, MeasurementUnit, inv), InputColorCss));
         _cursorCells.Add(("Target",
             _targetMode == TargetMode.Constant
-                ? WithUnit(_targetConstant.ToString("0.0", inv), MeasurementUnit)
+                ? WithUnit(_targetConstant.ToString(AmpFormat, inv), MeasurementUnit)
                 : Read(_targetRing!, halfUs, MeasurementUnit, inv),
             TargetColorCss));
         _cursorCells.Add(("Error", Read(_errorRing!, halfUs, MeasurementUnit, inv), ErrorColorCss));
@@ -503,7 +503,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
             return "—";
         }
 
-        return WithUnit(value.ToString("0.0", culture), unit);
+        return WithUnit(value.ToString(AmpFormat, culture), unit);
     }
 
     private static string WithUnit(string value, string unit) =>
@@ -763,7 +763,7 @@ public sealed partial class PidReplayTuner : ComponentBase, IDisposable
         builder.AddComponentParameter(8, "ShowFollowLive", false);
         builder.AddComponentParameter(9, "ShowToolbar", false);
         if (!showTimeAxis) builder.AddComponentParameter(10, "ShowTimeAxis", false);
-        builder.AddComponentParameter(11, "TimeOriginUs", (long?)_firstUs);
+        builder.AddComponentParameter(11, "TimeOriginUs", _firstUs);
         builder.AddComponentParameter(12, "ShowCursorReadout", false);
         builder.AddComponentParameter(13, "CursorOnClick", true);
         builder.AddComponentParameter(14, "CursorChanged", EventCallback.Factory.Create<long?>(this, OnCursorChanged));
