@@ -102,7 +102,7 @@ public sealed record TriggerConfig<T>(
 /// pyramid is used when the visible window holds many more samples than
 /// <see cref="BruteForceMaxVisibleSamples"/>.
 /// </summary>
-public static partial class ScopeReducer
+public static class ScopeReducer
 {
    /// <summary>Above this visible sample count the per-sample path is too slow and the
    /// ring's pyramid is used instead.</summary>
@@ -244,7 +244,7 @@ public readonly record struct ScopeWindow(long FromUs, long ToUs)
 /// <summary>
 /// Edge-trigger state machine for the scope's trigger channel.
 /// </summary>
-public sealed partial class TriggerEngine<T>
+public sealed class TriggerEngine<T>
    where T : INumber<T>, IFloatingPoint<T>, ISignedNumber<T>, IFloatingPointIeee754<T>
 {
    private readonly T _level;
@@ -253,7 +253,7 @@ public sealed partial class TriggerEngine<T>
 
    private T _prev;
    private bool _hasPrev;
-   private long _triggerCount;
+   private long _triggerIndex;
 
    public TriggerState State { get; private set; }
 
@@ -287,12 +287,12 @@ public sealed partial class TriggerEngine<T>
          case TriggerState.Armed:
             if (_hasPrev && IsCrossing(_prev, value))
             {
-               _triggerCount = absoluteIndex;
+               _triggerIndex = absoluteIndex;
                State = TriggerState.Triggered;
             }
             break;
          case TriggerState.Triggered:
-            if (absoluteIndex - _triggerCount >= _postTriggerSamples)
+            if (absoluteIndex - _triggerIndex >= _postTriggerSamples)
                State = TriggerState.Frozen;
             break;
       }
@@ -301,14 +301,14 @@ public sealed partial class TriggerEngine<T>
       return State;
    }
 
-   public long TriggerCount => _triggerCount;
+   public long TriggerCount => _triggerIndex;
 
    /// <summary>Arm the trigger.</summary>
    public void Arm()
    {
       State = TriggerState.Armed;
       _hasPrev = false;
-      _triggerCount = 0;
+      _triggerIndex = 0;
    }
 
    /// <summary>Disable the trigger.</summary>
