@@ -131,8 +131,7 @@ public static class ScopeAxis
 
       var rounded = Math.Round(value, decimals);
       if (rounded == 0) rounded = 0; // collapse -0
-      value = rounded;
-      return value.ToString("F" + decimals.ToString(CultureInfo.InvariantCulture),
+      return rounded.ToString("F" + decimals.ToString(CultureInfo.InvariantCulture),
          CultureInfo.InvariantCulture) + unit;
    }
 
