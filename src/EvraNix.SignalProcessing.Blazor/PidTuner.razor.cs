@@ -174,8 +174,8 @@ public partial class PidTuner : ComponentBase, IAsyncDisposable
         _cts = new CancellationTokenSource();
         if (synthetic)
         {
-            var ct = _cts.Token;                // Output drives the steering bus, and lands on this same clock
-            _plantTask = Task.Run(() => PumpPlant(steeringBus, ct), ct);
+            var ct = _cts.Token;
+            _plantTask = Task.Run(() => PumpPlant(steeringBus, ct), ct);   // Output drives the plant on this same clock
         }
 
         AddChannel("Input", SKColors.Cyan, fb, false);
