@@ -15,6 +15,7 @@ public abstract class SyntheticSource<T> : ISignal<T> where T : INumber<T>
    private readonly Broadcaster<T> _hub = new();
    private readonly long _periodUs;
    private CancellationTokenSource? _run;
+   private Task _generator = Task.CompletedTask;
    private long _next;   // index of the next sample on the simulated clock
 
    protected SyntheticSource(SignalMetadata metadata)
@@ -49,7 +50,8 @@ public abstract class SyntheticSource<T> : ISignal<T> where T : INumber<T>
       {
          _run = new CancellationTokenSource();
          var token = _run.Token;
-         _ = Task.Run(() => Generate(token));
+         var previous = _generator;   // a cancelled generator may still be in its burst: go on after it
+         _generator = Task.Run(async () => { await previous; await Generate(token); });
       }
       else if (count == 0 && _run is not null)
       {

@@ -95,6 +95,11 @@ public class SignalsTests
       Assert.False(await nextA.AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
    }
 
+   private sealed class SlowSource(SignalMetadata metadata) : SyntheticSource<float>(metadata)
+   {
+      protected override float ValueAt(double seconds) { Thread.Sleep(seconds == 0.015 ? 50 : 0); return 0f; }
+   }
+
    [Fact]
    public async Task SourcesGiveTheirShapesOnTheSampleClock()
    {
@@ -114,6 +119,12 @@ public class SignalsTests
       var impulse = await Take(new ImpulseSource<float>(Meta("impulse"), -1f, 9f, 0.1, 0.052), 40);
       Assert.Equal(Enumerable.Range(20, 11), impulse.Select((s, k) => (s, k)).Where(p => p.s.Value == 9f).Select(p => p.k));
       Assert.Equal(-1f, impulse[31].Value);
+
+      // Subscribing again while the cancelled generator is still in its burst (sample 3 takes 50 ms):
+      // one generator at a time, so the clock goes on in order from sample 3.
+      var slow = new SlowSource(Meta("slow"));
+      await Take(slow, 3);
+      Assert.Equal(Enumerable.Range(3, 40).Select(k => k * 5000L), (await Take(slow, 40)).Select(s => s.TimestampUs));
    }
 
    [Fact]
